@@ -107,7 +107,7 @@ namespace Norreto
             return fallback;
         }
 
-        public static Font UiFont(float size, FontStyle style)
+        public static Font UiFont(float size, FontStyle style = FontStyle.Regular)
         {
             return new Font("Segoe UI", size, style);
         }
