@@ -20,8 +20,10 @@ namespace Norreto
     /// </summary>
     internal static class App
     {
-        // Base URL of the puzzle server (no trailing slash).
-        public const string BaseUrl = "https://games.example";
+        // Base URLs of the puzzle server and of the picture catalog (no trailing slash); the
+        // environment variables PUZZLE_BASE_URL and PUZZLE_CATALOG_URL point them elsewhere.
+        public static readonly string BaseUrl = Environment.GetEnvironmentVariable("PUZZLE_BASE_URL") ?? "https://games.example";
+        public static readonly string CatalogUrl = Environment.GetEnvironmentVariable("PUZZLE_CATALOG_URL") ?? "https://puzzle.example";
         public static string Lang = "cs";
         public static readonly JavaScriptSerializer Json = new JavaScriptSerializer();
         public static readonly string DataDir = Path.Combine(
@@ -175,7 +177,9 @@ namespace Norreto
         public static string SignIn(bool create)
         {
             int status;
-            var cfg = App.ParseObject(App.Http("GET", App.BaseUrl + "/api/auth/bs/app-config", null, null, out status));
+            Dictionary<string, object> cfg;
+            try { cfg = App.ParseObject(App.Http("GET", App.BaseUrl + "/api/auth/bs/app-config", null, null, out status)); }
+            catch (WebException) { return "nedostupne"; }
             // Sign-in is offered only when the server reports enabled as a real boolean true. A
             // missing key makes the indexer throw, which the catch below does not cover.
             if (cfg == null || !(cfg["enabled"] is bool) || !(bool)cfg["enabled"]) return "nenastaveno";

@@ -377,7 +377,7 @@ namespace Norreto
                 try
                 {
                     int status;
-                    Dictionary<string, object> obj = App.ParseObject(App.Http("GET", "https://puzzle.example/api/images", null, null, out status));
+                    Dictionary<string, object> obj = App.ParseObject(App.Http("GET", App.CatalogUrl + "/api/images", null, null, out status));
                     System.Collections.IEnumerable arr = obj != null && obj.ContainsKey("images") ? obj["images"] as System.Collections.IEnumerable : null;
                     if (arr != null)
                     {
@@ -399,7 +399,7 @@ namespace Norreto
                                 TitleRecord = o.ContainsKey("title") ? o["title"] : null,
                                 PieceCounts = counts.ToArray()
                             };
-                            info.Picture = Download("https://puzzle.example/api/images/" + info.Id + "/file");
+                            info.Picture = Download(App.CatalogUrl + "/api/images/" + info.Id + "/file");
                             // Images whose file fails to download are left out of the gallery.
                             if (info.Picture != null)
                                 list.Add(info);
