@@ -13,10 +13,10 @@ namespace Norreto.Tests
         private class MouseBoard : Board
         {
             public MouseBoard() { Size = new Size(420, 420); }
-            private Point Centre(int slot, int cols) { return new Point(10 + 400 * slot / cols + 200 / cols, 210); }
-            public void Press(int slot, int cols) { OnMouseDown(new MouseEventArgs(MouseButtons.Left, 1, Centre(slot, cols).X, 210, 0)); }
-            public void Release(int slot, int cols) { OnMouseUp(new MouseEventArgs(MouseButtons.Left, 1, Centre(slot, cols).X, 210, 0)); }
-            public void ClickSlot(int slot, int cols) { Press(slot, cols); Release(slot, cols); }
+            private static MouseEventArgs At(int slot) { return new MouseEventArgs(MouseButtons.Left, 1, 110 + 200 * slot, 210, 0); }
+            public void Press(int slot) { OnMouseDown(At(slot)); }
+            public void Release(int slot) { OnMouseUp(At(slot)); }
+            public void ClickSlot(int slot) { Press(slot); Release(slot); }
         }
 
         private static MouseBoard Started(int pieces)
@@ -35,8 +35,8 @@ namespace Norreto.Tests
                 b.Moved += delegate { events.Add("moved " + b.Moves); };
                 b.Solved += delegate { events.Add("solved " + b.Placed); };
                 Assert.Equal(0, b.Placed);
-                b.Press(0, 2);
-                b.Release(1, 2);
+                b.Press(0);
+                b.Release(1);
                 Assert.Equal(new[] { "moved 1", "solved 2" }, events);
                 Assert.Equal(2, b.Placed);
             }
@@ -70,9 +70,9 @@ namespace Norreto.Tests
         {
             using (var b = Started(2))
             {
-                b.ClickSlot(0, 2);
+                b.ClickSlot(0);
                 Assert.Equal(0, b.Moves);
-                b.ClickSlot(1, 2);
+                b.ClickSlot(1);
                 Assert.Equal(1, b.Moves);
                 Assert.Equal(2, b.Placed);
             }
@@ -83,9 +83,9 @@ namespace Norreto.Tests
         {
             using (var b = Started(2))
             {
-                b.ClickSlot(0, 2);
-                b.ClickSlot(0, 2);
-                b.ClickSlot(1, 2);
+                b.ClickSlot(0);
+                b.ClickSlot(0);
+                b.ClickSlot(1);
                 Assert.Equal(0, b.Moves);
                 Assert.Equal(0, b.Placed);
             }
