@@ -55,9 +55,12 @@ namespace Norreto.Tests
                 Ui.Click(Ui.Find<Button>(form, App.T("login")));
                 Assert.True(Ui.WaitFor(() => Ui.Find<Label>(form, App.T("r_daily"))?.Visible ?? false));
                 Assert.True(Ui.Find<Label>(form, App.T("signedIn") + " Jana Nováková").Visible);
+                Label info = Ui.All<Label>(form).Single(l => l.Text.StartsWith(App.T("time") + " "));
+                string stopped = info.Text;
                 Ui.Click(Ui.Find<Button>(form, App.T("logout")));
                 Assert.False(Ui.Find<Label>(form, App.T("r_default")).Visible);
                 Assert.True(Ui.Find<Button>(form, App.T("login")).Visible);
+                Assert.True(Ui.WaitFor(() => info.Text != stopped, 5));
             }
         }
     }

@@ -145,8 +145,15 @@ namespace Norreto
             {
                 try { Process.Start(new ProcessStartInfo("https://account.example/delete") { UseShellExecute = true }); } catch { }
             };
-            // Signing out clears any pause, since the allowance belongs to the signed-in account.
-            btnLogout.Click += delegate { Account.SignOut(); pauseReason = ""; ApplyTexts(); };
+            // Signing out clears any pause, since the allowance belongs to the signed-in account;
+            // a lifted pause restarts the clock of a shown game, as in Beat.
+            btnLogout.Click += delegate
+            {
+                bool wasPaused = pauseReason != "";
+                Account.SignOut(); pauseReason = ""; ApplyTexts();
+                if (wasPaused && gamePanel.Visible)
+                    clock.Start();
+            };
             btnBack.Click += delegate { ShowGallery(); };
             btnDifficulty.Click += delegate { ShowDifficulty(current); };
             btnShuffle.Click += delegate { StartGame(currentPieces); };
