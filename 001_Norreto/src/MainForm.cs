@@ -150,7 +150,9 @@ namespace Norreto
             btnLogout.Click += delegate
             {
                 bool wasPaused = pauseReason != "";
-                Account.SignOut(); pauseReason = ""; ApplyTexts();
+                Account.SignOut();
+                pauseReason = "";
+                ApplyTexts();
                 if (wasPaused && gamePanel.Visible)
                     clock.Start();
             };
