@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -22,6 +23,32 @@ namespace Norreto.Tests
             {
                 s.CopyTo(carried);
                 Assert.Equal(File.ReadAllBytes(Path.Combine(Dir, "Puzzle.exe")), carried.ToArray());
+            }
+        }
+
+        [Fact]
+        public void InstallRunFromTheInstalledCopyWritesTheGameAndKeepsThatCopy()
+        {
+            string installDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", "Puzzle");
+            string exe = Path.Combine(installDir, "Puzzle.exe");
+            string setup = Path.Combine(installDir, "Puzzle-Setup.exe");
+            Directory.CreateDirectory(installDir);
+            File.Delete(exe);
+            File.Copy(Path.Combine(Dir, "Puzzle-Setup.exe"), setup, true);
+            using (Process run = Process.Start("mono", "\"" + setup + "\""))
+            {
+                try
+                {
+                    // Clicks the install button's middle in the setup's window, as a person would.
+                    Process.Start("xdotool", "search --sync --onlyvisible --name ^Puzzle$ sleep 1 mousemove --window %1 270 190 click 1").WaitForExit();
+                    Assert.True(Ui.WaitFor(() => File.Exists(exe) && new FileInfo(exe).Length == new FileInfo(Path.Combine(Dir, "Puzzle.exe")).Length));
+                    System.Threading.Thread.Sleep(1000);
+                    Assert.Equal(File.ReadAllBytes(Path.Combine(Dir, "Puzzle-Setup.exe")), File.ReadAllBytes(setup));
+                }
+                finally
+                {
+                    run.Kill();
+                }
             }
         }
 

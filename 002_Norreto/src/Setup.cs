@@ -159,8 +159,9 @@ internal static class Setup {
                 using (FileStream dst = File.Create(ExePath)) {
                     src.CopyTo(dst);
                 }
-                // Kopie setupu jako odinstalátor
-                File.Copy(Application.ExecutablePath, Path.Combine(InstallDir, "Puzzle-Setup.exe"), true);
+                // Kopie setupu jako odinstalátor; the installed copy run again is that copy already.
+                if (!string.Equals(Application.ExecutablePath, Path.Combine(InstallDir, "Puzzle-Setup.exe"), StringComparison.OrdinalIgnoreCase))
+                    File.Copy(Application.ExecutablePath, Path.Combine(InstallDir, "Puzzle-Setup.exe"), true);
 
                 CreateShortcut(StartMenuLink, ExePath);
                 if (desktop.Checked) CreateShortcut(DesktopLink, ExePath);
