@@ -23,12 +23,14 @@ namespace Norreto.Tests
                 Assert.True(Ui.WaitFor(() => Ui.Find<Label>(form, "Colourful shapes") != null));
                 Ui.Click(Ui.Find<Label>(form, "Sunset"));
                 Assert.Equal(new[] { "4 pieces", "16 pieces", "36 pieces" }, PieceButtons(form));
-                Ui.Click(Ui.Find<Button>(form, "16 pieces"));
+                Button sixteen = Ui.Find<Button>(form, "16 pieces");
+                Ui.Click(sixteen);
                 Assert.True(Ui.All<Board>(form).Single().Visible);
                 Assert.Contains(Ui.All<Label>(form), l => l.Text.EndsWith("/16"));
                 Ui.Click(Ui.Find<Button>(form, "← " + App.T("back")));
                 Ui.Click(Ui.Find<Label>(form, "Colourful shapes"));
                 Assert.Equal(new[] { "16 pieces", "36 pieces", "64 pieces", "100 pieces" }, PieceButtons(form));
+                Assert.True(sixteen.IsDisposed);
             }
         }
 

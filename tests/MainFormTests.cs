@@ -22,6 +22,9 @@ namespace Norreto.Tests
                 Assert.NotNull(Ui.Find<Label>(form, "Puzzles zum Spaß"));
                 Assert.NotNull(Ui.Find<Button>(form, I18nTexts.All["de"]["login"]));
                 Assert.Equal("de", File.ReadAllText(Path.Combine(App.DataDir, "language.txt")));
+                Label title = Ui.Find<Label>(form, I18nTexts.All["de"]["chooseImage"]);
+                box.SelectedIndex = box.Items.IndexOf("English");
+                Assert.True(title.IsDisposed);
             }
         }
     }

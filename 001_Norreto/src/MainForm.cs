@@ -444,8 +444,9 @@ namespace Norreto
                     s.CopyTo(ms);
                     ms.Position = 0;
                     // The image is copied into a new Bitmap so it no longer depends on the memory
-                    // stream disposed right after.
-                    return new Bitmap(Image.FromStream(ms));
+                    // stream disposed right after; the decoded original is disposed once copied.
+                    using (Image decoded = Image.FromStream(ms))
+                        return new Bitmap(decoded);
                 }
             }
             catch
@@ -459,6 +460,9 @@ namespace Norreto
         private void RebuildGallery()
         {
             gallery.SuspendLayout();
+            // Clear does not dispose the old cards; disposing each also takes it out of the panel.
+            for (int i = gallery.Controls.Count - 1; i >= 0; i--)
+                gallery.Controls[i].Dispose();
             gallery.Controls.Clear();
             // The title takes a full row, at least 300 pixels wide, and the flow break starts the
             // cards on the next line.
@@ -501,6 +505,9 @@ namespace Norreto
             current = img;
             clock.Stop();
             difficulty.SuspendLayout();
+            // Clear does not dispose the old buttons and labels; disposing each also takes it out.
+            for (int i = difficulty.Controls.Count - 1; i >= 0; i--)
+                difficulty.Controls[i].Dispose();
             difficulty.Controls.Clear();
             Button back = MakeButton(false);
             back.Text = "← " + App.T("back");
