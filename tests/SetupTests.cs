@@ -14,6 +14,7 @@ namespace Norreto.Tests
         private const string UninstallKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\Norreto";
         private static readonly Assembly SetupAssembly = Assembly.Load("Puzzle-Setup");
         private static readonly string Dir = AppDomain.CurrentDomain.BaseDirectory;
+        private static readonly string InstallDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", "Puzzle");
 
         [Fact]
         public void TheSetupCarriesTheBuiltGame()
@@ -29,10 +30,9 @@ namespace Norreto.Tests
         [Fact]
         public void InstallRunFromTheInstalledCopyWritesTheGameAndKeepsThatCopy()
         {
-            string installDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", "Puzzle");
-            string exe = Path.Combine(installDir, "Puzzle.exe");
-            string setup = Path.Combine(installDir, "Puzzle-Setup.exe");
-            Directory.CreateDirectory(installDir);
+            string exe = Path.Combine(InstallDir, "Puzzle.exe");
+            string setup = Path.Combine(InstallDir, "Puzzle-Setup.exe");
+            Directory.CreateDirectory(InstallDir);
             File.Delete(exe);
             File.Copy(Path.Combine(Dir, "Puzzle-Setup.exe"), setup, true);
             using (Process run = Process.Start("mono", "\"" + setup + "\""))
@@ -55,13 +55,12 @@ namespace Norreto.Tests
         [Fact]
         public void UninstallRemovesTheGameTheShortcutAndTheKeyThenTheFolder()
         {
-            string installDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", "Puzzle");
-            string exe = Path.Combine(installDir, "Puzzle.exe");
+            string exe = Path.Combine(InstallDir, "Puzzle.exe");
             string link = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "Puzzle.lnk");
-            Directory.CreateDirectory(installDir);
+            Directory.CreateDirectory(InstallDir);
             Directory.CreateDirectory(Path.GetDirectoryName(link));
             File.Copy(Path.Combine(Dir, "Puzzle.exe"), exe, true);
-            File.Copy(Path.Combine(Dir, "Puzzle-Setup.exe"), Path.Combine(installDir, "Puzzle-Setup.exe"), true);
+            File.Copy(Path.Combine(Dir, "Puzzle-Setup.exe"), Path.Combine(InstallDir, "Puzzle-Setup.exe"), true);
             File.WriteAllText(link, "shortcut");
             using (RegistryKey key = Registry.CurrentUser.CreateSubKey(UninstallKey)) key.SetValue("DisplayName", "Puzzle");
             Environment.SetEnvironmentVariable("PATH", Path.GetFullPath(Path.Combine(Dir, "../../../../stubs")) + ":" + Environment.GetEnvironmentVariable("PATH"));
@@ -82,8 +81,8 @@ namespace Norreto.Tests
             Assert.False(File.Exists(exe));
             Assert.False(File.Exists(link));
             Assert.Null(Registry.CurrentUser.OpenSubKey(UninstallKey));
-            Assert.True(Directory.Exists(installDir));
-            Assert.True(Ui.WaitFor(() => !Directory.Exists(installDir), 10));
+            Assert.True(Directory.Exists(InstallDir));
+            Assert.True(Ui.WaitFor(() => !Directory.Exists(InstallDir), 10));
         }
     }
 }

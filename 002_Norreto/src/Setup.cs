@@ -160,8 +160,9 @@ internal static class Setup {
                     src.CopyTo(dst);
                 }
                 // Kopie setupu jako odinstalátor; the installed copy run again is that copy already.
-                if (!string.Equals(Application.ExecutablePath, Path.Combine(InstallDir, "Puzzle-Setup.exe"), StringComparison.OrdinalIgnoreCase))
-                    File.Copy(Application.ExecutablePath, Path.Combine(InstallDir, "Puzzle-Setup.exe"), true);
+                string setupCopy = Path.Combine(InstallDir, "Puzzle-Setup.exe");
+                if (!string.Equals(Application.ExecutablePath, setupCopy, StringComparison.OrdinalIgnoreCase))
+                    File.Copy(Application.ExecutablePath, setupCopy, true);
 
                 CreateShortcut(StartMenuLink, ExePath);
                 if (desktop.Checked) CreateShortcut(DesktopLink, ExePath);
