@@ -175,8 +175,7 @@ internal static class Setup {
                     key.SetValue("DisplayIcon", ExePath);
                     key.SetValue("InstallLocation", InstallDir);
                     key.SetValue("URLInfoAbout", "https://puzzle.example");
-                    key.SetValue("UninstallString",
-                        "\"" + Path.Combine(InstallDir, "Puzzle-Setup.exe") + "\" /uninstall");
+                    key.SetValue("UninstallString", "\"" + setupCopy + "\" /uninstall");
                     // Only /uninstall is handled by Main, so Windows is told not to offer modify
                     // or repair.
                     key.SetValue("NoModify", 1, RegistryValueKind.DWord);
