@@ -357,14 +357,14 @@ namespace Norreto
             // Reset even when nothing was counted, so time spent in the gallery or paused is never
             // billed on the next beat.
             lastBeat = DateTime.Now;
-            System.Threading.ThreadPool.QueueUserWorkItem(delegate
+            ThreadPool.QueueUserWorkItem(delegate
             {
                 string reason = Account.Heartbeat(played);
                 // A null reason leaves the pause state untouched; only a string, empty or not,
                 // changes it.
                 if (reason == null)
                     return;
-                BeginInvoke((System.Windows.Forms.MethodInvoker)delegate
+                BeginInvoke((MethodInvoker)delegate
                 {
                     // True only on the transition from paused to allowed, so the clock restarts
                     // once and only if a game is on screen.
