@@ -245,8 +245,8 @@ namespace Norreto
                 // The state must match the value generated for this attempt. Otherwise the
                 // callback is rejected and no code is exchanged.
                 if (!q.TryGetValue("code", out code) || !q.TryGetValue("state", out st) || st != state) return "neplatne";
-                string body2 = App.Json.Serialize(new Dictionary<string, string> { { "code", code }, { "codeVerifier", verifier }, { "redirectUri", redirect }, { "nonce", nonce } });
-                var res = App.ParseObject(App.Http("POST", App.Str(cfg, "exchangeUrl") ?? (App.BaseUrl + "/api/auth/bs/native"), body2, null, out status));
+                string exchangeBody = App.Json.Serialize(new Dictionary<string, string> { { "code", code }, { "codeVerifier", verifier }, { "redirectUri", redirect }, { "nonce", nonce } });
+                var res = App.ParseObject(App.Http("POST", App.Str(cfg, "exchangeUrl") ?? (App.BaseUrl + "/api/auth/bs/native"), exchangeBody, null, out status));
                 if (status == 200 && res != null && res.ContainsKey("token"))
                 {
                     Token = App.Str(res, "token"); Name = App.Str(res, "name") ?? "";
