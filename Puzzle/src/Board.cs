@@ -97,10 +97,10 @@ namespace Norreto
         {
             Rectangle r = BoardRect();
             if (order == null || !r.Contains(p)) return -1;
-            int c = (p.X - r.X) * cols / r.Width;
-            int ro = (p.Y - r.Y) * rows / r.Height;
+            int col = (p.X - r.X) * cols / r.Width;
+            int row = (p.Y - r.Y) * rows / r.Height;
             // The indices are clamped because a point on the far edge can compute to cols or rows.
-            return Math.Min(rows - 1, ro) * cols + Math.Min(cols - 1, c);
+            return Math.Min(rows - 1, row) * cols + Math.Min(cols - 1, col);
         }
 
         protected override void OnPaint(PaintEventArgs e)
