@@ -460,10 +460,10 @@ namespace Norreto
         private void RebuildGallery()
         {
             gallery.SuspendLayout();
-            // Clear does not dispose the old cards; disposing each also takes it out of the panel.
+            // Disposing each old card also takes it out of the panel, which Clear would leave
+            // undisposed.
             for (int i = gallery.Controls.Count - 1; i >= 0; i--)
                 gallery.Controls[i].Dispose();
-            gallery.Controls.Clear();
             // The title takes a full row, at least 300 pixels wide, and the flow break starts the
             // cards on the next line.
             Label title = new Label { Text = App.T("chooseImage"), AutoSize = false, Width = Math.Max(300, gallery.ClientSize.Width - 60), Height = 48, Font = App.UiFont(20, FontStyle.Bold), Margin = new Padding(8, 0, 8, 8) };
@@ -505,10 +505,9 @@ namespace Norreto
             current = img;
             clock.Stop();
             difficulty.SuspendLayout();
-            // Clear does not dispose the old buttons and labels; disposing each also takes it out.
+            // Disposing each old button and label also takes it out of the panel.
             for (int i = difficulty.Controls.Count - 1; i >= 0; i--)
                 difficulty.Controls[i].Dispose();
-            difficulty.Controls.Clear();
             Button back = MakeButton(false);
             back.Text = "← " + App.T("back");
             back.Click += delegate { ShowGallery(); };
